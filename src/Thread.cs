@@ -392,6 +392,7 @@ namespace JaneStyleSync2ch
                     {
                         setAbnValue(n, 0);
                     }
+                    Posts.Clear();
                 }
                 foreach (var post in readPosts)
                 {
