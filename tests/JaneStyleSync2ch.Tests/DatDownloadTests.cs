@@ -41,9 +41,11 @@ namespace JaneStyleSync2ch.Tests
             return thread;
         }
 
+        private const string Served = "hosts/software/1234567890.dat";
+
         private void serve(params string[] lines)
         {
-            Write(Path.Combine("hosts", "software", "1234567890.dat"), lines);
+            Write(Served, lines);
         }
 
         private string local
@@ -60,14 +62,14 @@ namespace JaneStyleSync2ch.Tests
             thread.FetchDat(false);
 
             Assert.Equal(3, thread.LocalCount);
-            Assert.Equal(File.ReadAllText(PathOf(Path.Combine("hosts", "software", "1234567890.dat"))), File.ReadAllText(local));
+            Assert.Equal(File.ReadAllText(PathOf(Served)), File.ReadAllText(local));
             Assert.NotNull(thread.LastModified);
             Assert.False(thread.IsLoading);
 
             // The first line changes on the host too: only a ranged request keeps the local one.
             serve("名無し<>sage<>2026/08/01<> 壱 <>スレ", "名無し<><>2026/08/01<> 二 <>", "名無し<><>2026/08/01<> 三 <>",
                 "名無し<><>2026/08/02<> 四 <>", "名無し<><>2026/08/02<> 五 <>");
-            File.SetLastWriteTimeUtc(PathOf(Path.Combine("hosts", "software", "1234567890.dat")), DateTime.UtcNow.AddMinutes(1));
+            File.SetLastWriteTimeUtc(PathOf(Served), DateTime.UtcNow.AddMinutes(1));
             ThreadUpdater.initUrls();
             thread.FetchDat(false);
 
@@ -84,14 +86,13 @@ namespace JaneStyleSync2ch.Tests
             serve("名無し<>sage<>2026/08/01<> 一 <>スレ");
             var thread = favourite();
             thread.FetchDat(false);
-            var served = PathOf(Path.Combine("hosts", "software", "1234567890.dat"));
-            var time = File.GetLastWriteTimeUtc(served);
+            var time = File.GetLastWriteTimeUtc(PathOf(Served));
 
             serve("名無し<>sage<>2026/08/01<> 一 <>スレ", "名無し<><>2026/08/02<> 二 <>");
             thread.FetchDat(false);
             Assert.Equal(1, thread.LocalCount);
 
-            File.SetLastWriteTimeUtc(served, time);
+            File.SetLastWriteTimeUtc(PathOf(Served), time);
             ThreadUpdater.initUrls();
             thread.FetchDat(false);
             Assert.Equal(1, thread.LocalCount);
