@@ -117,7 +117,7 @@ namespace JaneStyleSync2ch
                 {
                 }
             }
-            else if (Uri.Segments.Length > 4 && Uri.Host.Contains(".2ch.") && Uri.Segments[2] == "kako/" && Uri.Segments[3].Length == 5)
+            else if (Uri.Segments.Length > 5 && Uri.Host.Contains(".2ch.") && Uri.Segments[2] == "kako/" && Uri.Segments[3].Length == 5)
             {
                 Server = Uri.Host;
                 BoardId = Uri.Segments[1].TrimEnd('/');
@@ -199,7 +199,7 @@ namespace JaneStyleSync2ch
             catch (UriFormatException)
             {
                 Uri = new Uri("http://unknown.2ch.net/test/read.cgi/"+board+"/"+datname+"/");
-                host = "unkown.2ch.net";
+                host = "unknown.2ch.net";
             }
             Title = name;
             BoardId = board;
@@ -396,8 +396,9 @@ namespace JaneStyleSync2ch
                 }
                 foreach (var post in readPosts)
                 {
-                    // Post numbers are one-based, so values below 1 are dropped.
-                    if (post < 1)
+                    // Post numbers are one-based, so values below 1 are dropped, and numbers
+                    // already held are not added again.
+                    if (post < 1 || Posts.Contains(post))
                     {
                         continue;
                     }

@@ -259,10 +259,25 @@ namespace JaneStyleSync2ch.Helpers
         internal void Merge(XElement threadGroup, Dictionary<String, Thread> entities, Dictionary<string, Tuple<string,string>> boardEntities)
         {
             // The thread list is rebuilt from the remote tree, so threads that are only local drop
-            // out of GetFavThreads.
+            // out of GetFavThreads, except those in folders the reply leaves unsynced.
             _threads.Clear();
             mergeRecurse(threadGroup, _rootDirItem, entities, boardEntities);
             
+        }
+
+        private void addThreads(DirItem dir)
+        {
+            foreach (Item item in dir.Childs)
+            {
+                if (item is ThreadItem)
+                {
+                    _threads.Add(((ThreadItem)item).Thread);
+                }
+                else if (item is DirItem)
+                {
+                    addThreads((DirItem)item);
+                }
+            }
         }
 
         private void mergeRecurse(XElement element, DirItem dir, Dictionary<String, Thread> entities,
@@ -314,13 +329,17 @@ namespace JaneStyleSync2ch.Helpers
                         newEl = new XElement("folder");
                         newEl.SetAttributeValue("name", name);
                         newEl.SetAttributeValue("expanded", "true");
-                        subDir = new DirItem(newEl);
+                        subDir = new DirItem(newEl) { Name = name };
                     }
                     // When s is "n", the folder is kept but its contents are not merged, so a
                     // newly created folder stays empty.
                     if (Utils.attr(element2, "s") != "n")
                     {     // sync="no"
                         mergeRecurse(element2, subDir, entities, boardEntities);
+                    }
+                    else
+                    {
+                        addThreads(subDir);
                     }
                     item = subDir;
                 }

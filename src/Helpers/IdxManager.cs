@@ -139,10 +139,11 @@ namespace JaneStyleSync2ch.Helpers
                         }
                         // The read position is raised to at least the view position and written
                         // back at once. Writing takes App.SyncObject and rewrites this same file,
-                        // which is still open for reading here.
+                        // so the reader is closed first.
                         if (thread.LastReadPosition < thread.CurrentPosition)
                         {
                             thread.LastReadPosition = thread.CurrentPosition;
+                            streamReader.Close();
                             Write(thread);
                         }
 

@@ -27,9 +27,9 @@ namespace JaneStyleSync2ch.Helpers
                     {
                         var line = sr.ReadLine();
                         
-                        // A line with more than three tabs is taken as a tab entry, but field 7 is
-                        // read, so a line with only four to six tabs throws here.
-                        if (line.Count(c => c == '\t') > 3)
+                        // A line with at least seven tabs, enough to hold the title in field 7, is
+                        // taken as a tab entry.
+                        if (line.Count(c => c == '\t') > 6)
                         {
                             var thContents = line.Split('\t');
                             // Titles are stored with "&" doubled; Save doubles them again on the

@@ -113,7 +113,16 @@ namespace JaneStyleSync2ch.Helpers
 				}
 
 				// レスポンス取得
-				var res = (HttpWebResponse)req.GetResponse();
+				// 304 and 416 come back as a WebException that still holds the response.
+				HttpWebResponse res;
+				try
+				{
+					res = (HttpWebResponse)req.GetResponse();
+				}
+				catch (WebException e) when (e.Response != null)
+				{
+					res = (HttpWebResponse)e.Response;
+				}
 				var stream = res.GetResponseStream();
 
 				if (thread.Is2ch)
@@ -161,6 +170,14 @@ namespace JaneStyleSync2ch.Helpers
 				if (res.StatusCode != HttpStatusCode.OK && res.StatusCode != HttpStatusCode.PartialContent)
 				{
 					Console.WriteLine("not ok " + thread.Title + ":" + res.StatusCode);
+					stream.Close();
+					return;
+				}
+
+				// Nothing is saved for a board whose fetching is turned off, so no empty file is
+				// made and Last-Modified is not moved ahead.
+				if ((thread.IsMachi && !MainWindowVm.Current.FetchMachi) || (thread.IsLivedoor && !MainWindowVm.Current.FetchShitaraba))
+				{
 					stream.Close();
 					return;
 				}
@@ -254,7 +271,7 @@ namespace JaneStyleSync2ch.Helpers
 							{
 								// Only the first line is checked: if it has no "<>" separator the
 								// body is not in dat format, and the thread is retried through the
-								// kuma log.
+								// kuma log when it may be used.
 								if (!line.Contains("<>"))
 								{
 									// dat形式と判定できない行があった場合はlastModifiedだけnullにクリアし、別のスレッドとして再取得を試みる
@@ -263,7 +280,10 @@ namespace JaneStyleSync2ch.Helpers
 									{
 										thread.State = ThreadState.problem;
 										thread.LastModified = null;
-										_update(thread, canUseKuma, true, false);
+										if (canUseKuma)
+										{
+											_update(thread, canUseKuma, true, false);
+										}
 									}
 									return;
 								}
@@ -340,8 +360,6 @@ namespace JaneStyleSync2ch.Helpers
 						thread.LocalCount = count;
 					}
 
-					// Runs even for Machi and Shitaraba responses that were not saved, so the
-					// stored Last-Modified value can move ahead without new data.
 					thread.LastModified = newLastModified;
 				}
 			}

@@ -821,7 +821,7 @@ namespace JaneStyleSync2ch.ViewModels
                             var title = Crypt.decTitle(Helpers.Utils.attr(element, "title"), urlStr);
                             var id = Helpers.Utils.attr(element, "id");
                             var state = Helpers.Utils.attr(element, "s");      
-                            if (urlStr == null) return;
+                            if (urlStr == null) continue;
                             Thread insertThread = null;
                             
                             if (element.Name.LocalName == "th")

@@ -39,6 +39,7 @@ namespace JaneStyleSync2ch.Tests
             Write("session.dat",
                 SoftwareUrl + "\t0\t0\t800\t600\t0\t0\tA && B",
                 "[Window]",
+                "Pos\t0\t0\t800\t600",
                 "http://hayabusa.2ch.net/test/read.cgi/news/1111111111/\t1\t2\t3\t4\t5\t6\tニュース");
             var tabs = new TabsGetter();
             tabs.Load(Dir);
@@ -54,6 +55,7 @@ namespace JaneStyleSync2ch.Tests
                 "http://hayabusa.2ch.net/test/read.cgi/news/1111111111/\t10\t10\t830\t590\t1\t1\tニュース",
                 SoftwareUrl + "\t10\t10\t830\t590\t1\t1\tA && B",
                 "[Window]",
+                "Pos\t0\t0\t800\t600",
             }, File.ReadAllLines(PathOf("session.dat"), ShiftJis));
         }
 

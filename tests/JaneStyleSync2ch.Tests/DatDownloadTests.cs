@@ -96,6 +96,7 @@ namespace JaneStyleSync2ch.Tests
             ThreadUpdater.initUrls();
             thread.FetchDat(false);
             Assert.Equal(1, thread.LocalCount);
+            Assert.False(thread.becomeUnreadByUpdate);
             Assert.False(thread.IsLoading);
         }
 

@@ -145,6 +145,7 @@ namespace JaneStyleSync2ch.Tests
             var threads = favs.GetFavThreads().ToList();
             Assert.Equal(new[] { "新しいスレ", "スレ <新> & 話" }, threads.Select(t => t.Title));
             Assert.Same(known, threads[1]);
+            Assert.Equal("新しいフォルダ", (string)request(favs, new Dictionary<string, Thread>()).Element("dir").Attribute("name"));
 
             favs.Save(null);
             var again = new FavsGetter();
@@ -156,6 +157,16 @@ namespace JaneStyleSync2ch.Tests
             Assert.Contains("<item board=\"ソフトウェア板\" host=\"egg.2ch.net\" bbs=\"software\" name=\"ソフトウェア板\" />", saved);
             Assert.DoesNotContain("name=\"ニュース速報\"", saved);
             Assert.DoesNotContain("1111111111", saved);
+        }
+
+        [Fact]
+        public void FolderTheReplyLeavesUnsyncedKeepsItsThreads()
+        {
+            var favs = loadFavs();
+            favs.Merge(XElement.Parse("<thread_group><dir name=\"ソフト &lt;1&gt;\" s=\"n\"/></thread_group>"),
+                new Dictionary<string, Thread>(), new Dictionary<string, Tuple<string, string>>());
+
+            Assert.Equal(new[] { "スレ <新> & 話" }, favs.GetFavThreads().Select(t => t.Title));
         }
     }
 }
