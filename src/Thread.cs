@@ -105,10 +105,10 @@ namespace JaneStyleSync2ch
             {
                 try{
                     // Machi
-                    var machiServer = Uri.Segments[3];
-                    BoardId = machiServer.Substring(0, machiServer.Length - 1);
-                    machiServer = Uri.Segments[4];
-                    Id = machiServer.Substring(0, machiServer.Length - 1);
+                    var segment = Uri.Segments[3];
+                    BoardId = segment.Substring(0, segment.Length - 1);
+                    segment = Uri.Segments[4];
+                    Id = segment.Substring(0, segment.Length - 1);
                 }
                 catch (IndexOutOfRangeException)
                 {
@@ -143,10 +143,10 @@ namespace JaneStyleSync2ch
                     }
                     Server += host;
 
-                    var twoServer = Uri.Segments[index + 2];
-                    BoardId = twoServer.Substring(0, twoServer.Length - 1);
-                    twoServer = Uri.Segments[index + 3];
-                    Id = twoServer.Substring(0, twoServer.Length - 1);
+                    var segment = Uri.Segments[index + 2];
+                    BoardId = segment.Substring(0, segment.Length - 1);
+                    segment = Uri.Segments[index + 3];
+                    Id = segment.Substring(0, segment.Length - 1);
                 }
                 catch (IndexOutOfRangeException)
                 {
@@ -369,8 +369,8 @@ namespace JaneStyleSync2ch
             var dNow = int.TryParse(now, out val) ? val - 1 : 0;
             var dCount = int.TryParse(count, out val) ? val : 0;
             // A log shorter than the remote count or read position is downloaded first, unless
-            // State is 3.
-            if (State != 3 && (LocalCount < dCount || LocalCount < dRead))
+            // State is ThreadState.problem.
+            if (State != ThreadState.problem && (LocalCount < dCount || LocalCount < dRead))
             {
                 if (fetchDat && Uri != null && Uri.Host != null)
                 {
@@ -566,8 +566,8 @@ namespace JaneStyleSync2ch
         /// </summary>
         internal bool CanAppend(HttpStatusCode responseCode)
         {
-            bool correctedLiar = !IsLivedoor && !IsMachi && responseCode == HttpStatusCode.OK;
-            return !correctedLiar;
+            bool isWholeDat = !IsLivedoor && !IsMachi && responseCode == HttpStatusCode.OK;
+            return !isWholeDat;
         }
 
         /// <summary>
