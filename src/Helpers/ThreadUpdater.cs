@@ -196,11 +196,6 @@ namespace JaneStyleSync2ch.Helpers
 					// datファイルのlastModifiedを更新
 					var newLastModified = res.GetResponseHeader("last-modified");
 
-					var lastModified2 = res.GetResponseHeader("etag");
-
-					// データから好きなヘッダを取ることが出来る
-					var contentLength = res.GetResponseHeader("content-length");
-
 					// machiBBSは別処理
 					if (thread.IsMachi)
 					{
@@ -242,7 +237,6 @@ namespace JaneStyleSync2ch.Helpers
 							{
 								// レンジの最初の1バイトだけ改行ならスキップ
 								skipFirstLine = true;
-								var currentPointer = mem.Position;
 							}
 							else
 							{
@@ -294,7 +288,7 @@ namespace JaneStyleSync2ch.Helpers
 							}
 						}
 
-						var output = (Stream)null;
+						Stream output = null;
 						// CanAppend decides whether the response is appended as a diff or replaces
 						// the whole file.
 						if (thread.CanAppend(res.StatusCode))
@@ -455,9 +449,7 @@ namespace JaneStyleSync2ch.Helpers
 								var mailEndPos = nameString.IndexOf('"', mailLabelPos + len);
 								if (mailEndPos != -1)
 								{
-									// The offset of 7 equals the length of "mailto:", so the
-									// address is taken without its prefix.
-									mail = nameString.Substring(mailLabelPos + 7, mailEndPos - (mailLabelPos + len));
+									mail = nameString.Substring(mailLabelPos + len, mailEndPos - (mailLabelPos + len));
 								}
 							}
 
@@ -529,11 +521,11 @@ namespace JaneStyleSync2ch.Helpers
 				// 既存のdatを読み込む
 				using (var fs = datFile.OpenRead())
 				{
-					using (var reader2 = new StreamReader(fs, Encoding.GetEncoding(932)))
+					using (var reader = new StreamReader(fs, Encoding.GetEncoding(932)))
 					{
-						while (!reader2.EndOfStream)
+						while (!reader.EndOfStream)
 						{
-							datList.Add(reader2.ReadLine());
+							datList.Add(reader.ReadLine());
 						}
 					}
 				}
@@ -562,7 +554,7 @@ namespace JaneStyleSync2ch.Helpers
 
 				if (recordNum != 0)
 				{
-					var newLine = (string)null;
+					string newLine = null;
 					// Only 7-field lines are reformatted. For any other line, only the number
 					// field is stored.
 					if (arr.Length == 7)
