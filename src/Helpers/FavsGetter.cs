@@ -44,7 +44,7 @@ namespace JaneStyleSync2ch.Helpers
             // Folder names are encrypted before being escaped for the attribute, and children are
             // written inside the dir tag in list order.
             sb.AppendLine(String.Format("<dir name=\"{0}\">",
-                SecurityElement.Escape(Crypt.encFolder(Convert.ToString(this.Name)))));
+                SecurityElement.Escape(Crypt.encFolder(this.Name))));
             foreach (Item childItem in this.Childs)
             {
                 childItem.setXML(sb, allThreads, syncPosts);
@@ -85,7 +85,7 @@ namespace JaneStyleSync2ch.Helpers
         public override void setXML(StringBuilder sb, Dictionary<string, Thread> allThreads, bool syncPosts)
         {
             // Unlike dir and thread entries, boards are appended with no line break.
-            sb.Append(String.Format("<bd url=\"{0}\" title=\"{1}\" />", SecurityElement.Escape(Crypt.encUrl(this.Url.ToString())), SecurityElement.Escape(Crypt.encTitle(this.Name, this.Url.ToString()))));
+            sb.Append(String.Format("<bd url=\"{0}\" title=\"{1}\" />", SecurityElement.Escape(Crypt.encUrl(this.Url)), SecurityElement.Escape(Crypt.encTitle(this.Name, this.Url))));
         }
 
         public String Name { get; set; }
@@ -216,7 +216,7 @@ namespace JaneStyleSync2ch.Helpers
             else if (element.Name == "item")
             {
                 String name = Utils.attr(element, "name");
-                String category = Utils.attr(element, "board");
+                String boardName = Utils.attr(element, "board");
                 String bbs = Utils.attr(element, "bbs");
                 String datname = Utils.attr(element, "datname");
                 String host = Utils.attr(element, "host");
@@ -227,7 +227,7 @@ namespace JaneStyleSync2ch.Helpers
                 }
 
                 ThreadItem threadItem = new ThreadItem(element);
-                Thread thread = new Thread(name, bbs, category, datname, host);
+                Thread thread = new Thread(name, bbs, boardName, datname, host);
                 thread.Path = path;
                 threadItem.Thread = thread;
                 _threads.Add(thread);
@@ -251,7 +251,7 @@ namespace JaneStyleSync2ch.Helpers
             // LoadList has read.
             using (StreamWriter writer = new StreamWriter(fileInfo.Open(FileMode.Truncate, FileAccess.Write), Encoding.GetEncoding("shift_jis")))
             {
-                writer.Write(saveString.ToString());
+                writer.Write(saveString);
             }
 
         }
@@ -309,14 +309,14 @@ namespace JaneStyleSync2ch.Helpers
             // and the document.
             dir.xElement.RemoveNodes();
 
-            foreach (XElement element2 in element.Elements().ToList())
+            foreach (XElement childElement in element.Elements().ToList())
             {
                 Item item = null;
                 XElement newEl = null;
 
-                if (element2.Name == "dir")
+                if (childElement.Name == "dir")
                 {
-                    String name = Crypt.decFolder(Utils.attr(element2, "name"));
+                    String name = Crypt.decFolder(Utils.attr(childElement, "name"));
                     if (name == null) continue;
                     DirItem subDir;
                     if (dirMap.ContainsKey(name))
@@ -333,9 +333,9 @@ namespace JaneStyleSync2ch.Helpers
                     }
                     // When s is "n", the folder is kept but its contents are not merged, so a
                     // newly created folder stays empty.
-                    if (Utils.attr(element2, "s") != "n")
+                    if (Utils.attr(childElement, "s") != "n")
                     {     // sync="no"
-                        mergeRecurse(element2, subDir, entities, boardEntities);
+                        mergeRecurse(childElement, subDir, entities, boardEntities);
                     }
                     else
                     {
@@ -343,9 +343,9 @@ namespace JaneStyleSync2ch.Helpers
                     }
                     item = subDir;
                 }
-                else if (element2.Name == "bd")
+                else if (childElement.Name == "bd")
                 {
-                    String id = Utils.attr(element2, "id");
+                    String id = Utils.attr(childElement, "id");
                     // A board entry is skipped when its id is missing or has no entry in
                     // boardEntities.
                     if (id == null || !boardEntities.ContainsKey(id)) continue;
@@ -386,9 +386,9 @@ namespace JaneStyleSync2ch.Helpers
                         item = new BoardItem(xElement) { Name = title, Url = url };
                     }
                 }
-                else if (element2.Name == "th")
+                else if (childElement.Name == "th")
                 {
-                    String id = Utils.attr(element2, "id");
+                    String id = Utils.attr(childElement, "id");
                     if (id == null) continue;
                     ThreadItem threadItem = null;
                     Thread thread = null;
@@ -399,9 +399,9 @@ namespace JaneStyleSync2ch.Helpers
                     // fav がスレ化されていた
                     Thread entityThread = entities[id];
 
-                    if (threadMap.ContainsKey((entityThread).Uri.ToString()))
+                    if (threadMap.ContainsKey(entityThread.Uri.ToString()))
                     {
-                        threadItem = threadMap[(entityThread).Uri.ToString()];
+                        threadItem = threadMap[entityThread.Uri.ToString()];
                         newEl = threadItem.xElement;
                         thread = threadItem.Thread;
                         stop = true;
@@ -410,34 +410,33 @@ namespace JaneStyleSync2ch.Helpers
                     {
                         // toFav > setItem (result が true)
                         // createThreadFromFav > createBasePath
-                        var thread2 = entityThread;
 
                         // A new thread takes its counts and positions from the local idx file
                         // before its XML item is built.
-                        IdxManager.applyIdxInfo(thread2);
+                        IdxManager.applyIdxInfo(entityThread);
 
-                        Board board = this.BoardListReader.GetBoardById(thread2.BoardId);
+                        Board board = this.BoardListReader.GetBoardById(entityThread.BoardId);
                         if (board != null)
                         {
-                            thread2.Board = board;
+                            entityThread.Board = board;
                         }
 
                         XElement xElement = new XElement("item");
                         newEl = xElement;
 
-                        xElement.SetAttributeValue("name", thread2.Title);
-                        if (thread2.Board != null)
+                        xElement.SetAttributeValue("name", entityThread.Title);
+                        if (entityThread.Board != null)
                         {
-                            if (thread2.Board.Category != null)
-                                xElement.SetAttributeValue("category", thread2.Board.Category.Name);
-                            xElement.SetAttributeValue("board", thread2.Board.Name);
-                            xElement.SetAttributeValue("host", thread2.Board.Host);
-                            xElement.SetAttributeValue("bbs", thread2.Board.Id);
+                            if (entityThread.Board.Category != null)
+                                xElement.SetAttributeValue("category", entityThread.Board.Category.Name);
+                            xElement.SetAttributeValue("board", entityThread.Board.Name);
+                            xElement.SetAttributeValue("host", entityThread.Board.Host);
+                            xElement.SetAttributeValue("bbs", entityThread.Board.Id);
                         }
-                        xElement.SetAttributeValue("datname", thread2.Id);
-                        threadItem = new ThreadItem(xElement) { Thread = thread2 };
+                        xElement.SetAttributeValue("datname", entityThread.Id);
+                        threadItem = new ThreadItem(xElement) { Thread = entityThread };
 
-                        thread = thread2;
+                        thread = entityThread;
                     }
                     item = threadItem;
                     _threads.Add(thread);
