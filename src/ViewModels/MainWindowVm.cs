@@ -431,9 +431,7 @@ namespace JaneStyleSync2ch.ViewModels
                     // null for an unknown board.
                     if(th.BoardId != null)
                     {
-                        string boardId = th.BoardId;
-                        Board b = _boardListReader.GetBoardById(boardId);
-                        th.Board = b;
+                        th.Board = _boardListReader.GetBoardById(th.BoardId);
                     }
                     IdxManager.applyIdxInfo(th);
                     _localData.ApplyTabThreadInfo(th);
@@ -448,9 +446,7 @@ namespace JaneStyleSync2ch.ViewModels
                     FavThreads.Add(th);
                     if (th.BoardId != null)
                     {
-                        string boardId = th.BoardId;
-                        Board b = _boardListReader.GetBoardById(boardId);
-                        th.Board = b;
+                        th.Board = _boardListReader.GetBoardById(th.BoardId);
                     }
                     IdxManager.applyIdxInfo(th);
                     _localData.ApplyFavThreadInfo(th);
@@ -704,9 +700,9 @@ namespace JaneStyleSync2ch.ViewModels
             Stream resStream = res.GetResponseStream();
             // The comparison is case-insensitive, so "gzip" and "GZIP" both select decompression.
             // Any other encoding is read as plain XML.
-            string enc2 = res.ContentEncoding.ToUpperInvariant();
+            string contentEncoding = res.ContentEncoding.ToUpperInvariant();
             
-            switch(enc2)
+            switch(contentEncoding)
             {
                 case "GZIP":
                     resStream = new GZipStream(resStream, CompressionMode.Decompress);
@@ -861,18 +857,18 @@ namespace JaneStyleSync2ch.ViewModels
                                 // With 12 threads, at most about five merges run at the same time.
                                 // The snapshot is taken under the lock because continuations
                                 // remove finished tasks from the list on pool threads.
-                                var tasks2 = new Task[0];
+                                Task[] pendingTasks;
                                 lock (lockObject)
                                 {
                                     insertThreadCount = tasks.Count;
-                                    tasks2 = tasks.ToArray();
+                                    pendingTasks = tasks.ToArray();
                                     if (insertThreadCount >= paralellLimit)
                                     {
-                                        Task.WaitAny(tasks2);
+                                        Task.WaitAny(pendingTasks);
                                     }
                                 }
                                 
-                                Task th = new Task(()=>
+                                Task mergeTask = new Task(()=>
                                 {
                                     try
                                     {
@@ -897,18 +893,18 @@ namespace JaneStyleSync2ch.ViewModels
                                 // A finished task removes itself from the shared list, so the
                                 // count checked above tracks only pending merges. Removal happens
                                 // under the same lock that guards Add and ToArray.
-                                th.ContinueWith((s) =>
+                                mergeTask.ContinueWith((s) =>
                                     {
                                         lock (lockObject)
                                         {
-                                            tasks.Remove(th);
+                                            tasks.Remove(mergeTask);
                                         }
                                     });
                                 lock (lockObject)
                                 {
-                                    tasks.Add(th);
+                                    tasks.Add(mergeTask);
                                 }
-                                th.Start();
+                                mergeTask.Start();
                                 // Maps the response id to the local or new Thread. The
                                 // thread_group handling below resolves tab and favourite entries
                                 // through this map, so an id seen only after its thread_group
@@ -928,14 +924,14 @@ namespace JaneStyleSync2ch.ViewModels
                         // because continuations keep changing the list during the wait. WaitAll
                         // runs on this worker thread, so every merge is done before any
                         // thread_group element is processed.
-                        Task[] tasks3 = new Task[0];
+                        Task[] remainingTasks;
                         lock (lockObject)
                         {
-                            tasks3 = tasks.ToArray();
+                            remainingTasks = tasks.ToArray();
                         }
                         try 
                         {
-                            Task.WaitAll(tasks3);                            
+                            Task.WaitAll(remainingTasks);                            
                         }
                         catch(AggregateException ex)
                         {
@@ -982,7 +978,7 @@ namespace JaneStyleSync2ch.ViewModels
                                             List<String> thIdList = new List<String>();
                                             // Flattens nested dir elements, so tabs come out in
                                             // document order regardless of folder depth.
-                                            collectAllThIdList((XElement)node, thIdList);
+                                            collectAllThIdList(node, thIdList);
                                             foreach (String str in thIdList)
                                             {
                                                 if (str != null && thIdToThread.ContainsKey(str))
