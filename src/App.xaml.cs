@@ -66,7 +66,7 @@ namespace JaneStyleSync2ch
 
 		private MessageBoxResult ShowMessageExeption(Exception e, string message)
 		{
-			return MessageBox.Show(string.Format("{0}", e.GetType().Name + ":\n" + e.Message + "\n\nスタックトレース:\n" + e.StackTrace + "\n\n(Ctrl + Cでコピー)"),
+			return MessageBox.Show(e.GetType().Name + ":\n" + e.Message + "\n\nスタックトレース:\n" + e.StackTrace + "\n\n(Ctrl + Cでコピー)",
 				message, 
 				MessageBoxButton.OK, MessageBoxImage.Hand);
 		}
@@ -175,7 +175,7 @@ namespace JaneStyleSync2ch
 		internal static string CreateFolder()
 		{
 			DirectoryInfo appdataDir = new DirectoryInfo(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-			DirectoryInfo janestyleDir = appdataDir.CreateSubdirectory(@"Jane Style Sync"); ;
+			DirectoryInfo janestyleDir = appdataDir.CreateSubdirectory(@"Jane Style Sync");
 			return janestyleDir.FullName;
 		}
 	}

@@ -136,11 +136,11 @@ namespace JaneStyleSync2ch
                     var data = (SaveData)serializer.ReadObject(stream);
                     // Files written before these nullable fields existed deserialize them as null,
                     // so they default to true.
-                    if (data.FetchShitaraba == null || data.FetchShitaraba == null)
+                    if (data.FetchShitaraba == null)
                     {
                         data.FetchShitaraba = true;
                     }
-                    if (data.FetchMachi == null || data.FetchMachi == null)
+                    if (data.FetchMachi == null)
                     {
                         data.FetchMachi = true;
                     }

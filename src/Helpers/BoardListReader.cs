@@ -22,7 +22,7 @@ namespace JaneStyleSync2ch.Helpers
 			using (var reader = new StreamReader(fileInfo.FullName, Encoding.GetEncoding("Shift_JIS")))
 			{
 				#region ファイルからの読み込み
-				var category = (Category)null;
+				Category category = null;
 
 				while (!reader.EndOfStream)
 				{
@@ -74,18 +74,18 @@ namespace JaneStyleSync2ch.Helpers
 		}
 
 		/// <summary>
-		/// The parameter is looked up as a board id. An unknown id or null returns null.
+		/// An unknown id or null returns null.
 		/// </summary>
-		public Board GetBoardById(string host)
+		public Board GetBoardById(string id)
 		{
-			if (host == null)
+			if (id == null)
 			{
 				return null;
 			}
 
-			if (_idToBoardMap.ContainsKey(host))
+			if (_idToBoardMap.ContainsKey(id))
 			{
-				return _idToBoardMap[host];
+				return _idToBoardMap[id];
 			}
 			else
 			{
