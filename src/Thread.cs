@@ -587,10 +587,10 @@ namespace JaneStyleSync2ch
             if ((IsMachi || IsLivedoor) && lastLine != null)
             {
                 var split = lastLine.Split('<');
-                int count2;
-                if (split.Length > 0 && int.TryParse(split[0], out count2))
+                int lastNumber;
+                if (split.Length > 0 && int.TryParse(split[0], out lastNumber))
                 {
-                    return count2;
+                    return lastNumber;
                 }
             }
             return count;

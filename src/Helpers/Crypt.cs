@@ -97,7 +97,7 @@ namespace JaneStyleSync2ch.Helpers
 		/// <summary>
 		/// URLを復号
 		/// </summary>
-		/// <param name="url"></param>
+		/// <param name="text"></param>
 		/// <returns></returns>
 		public static string decUrl(string text)
 		{
@@ -114,7 +114,7 @@ namespace JaneStyleSync2ch.Helpers
 		/// <summary>
 		/// スレッド名を暗号化
 		/// </summary>
-		/// <param name="subject"></param>
+		/// <param name="title"></param>
 		/// <returns></returns>
 		public static string encTitle(string title, string url)
 		{
@@ -131,7 +131,7 @@ namespace JaneStyleSync2ch.Helpers
 		/// <summary>
 		/// スレッド名を復号
 		/// </summary>
-		/// <param name="name"></param>
+		/// <param name="text"></param>
 		/// <returns></returns>
 		public static string decTitle(string text, string url)
 		{
@@ -165,7 +165,7 @@ namespace JaneStyleSync2ch.Helpers
 		/// <summary>
 		/// フォルダ名を復号
 		/// </summary>
-		/// <param name="folderName"></param>
+		/// <param name="text"></param>
 		/// <returns></returns>
 		public static string decFolder(string text)
 		{
@@ -220,18 +220,18 @@ namespace JaneStyleSync2ch.Helpers
 		/// <summary>
 		/// n既読数を暗号化する
 		/// </summary>
-		/// <param name="readNum"></param>
+		/// <param name="now"></param>
 		/// <param name="url"></param>
 		/// <returns></returns>
-		public static string encNow(int readNum, string url)
+		public static string encNow(int now, string url)
 		{
 			if (cryptLevel >= 5)
 			{
-				return enc(readNum.ToString(), xor(genIvBytes(reverse(url)), nowXorPattern));
+				return enc(now.ToString(), xor(genIvBytes(reverse(url)), nowXorPattern));
 			}
 			else
 			{
-				return readNum.ToString();
+				return now.ToString();
 			}
 		}
 
@@ -256,18 +256,18 @@ namespace JaneStyleSync2ch.Helpers
 		/// <summary>
 		/// 既読数を暗号化する
 		/// </summary>
-		/// <param name="readNum"></param>
+		/// <param name="count"></param>
 		/// <param name="url"></param>
 		/// <returns></returns>
-		public static string encCount(int readNum, string url)
+		public static string encCount(int count, string url)
 		{
 			if (cryptLevel >= 5)
 			{
-				return enc(readNum.ToString(), xor(genIvBytes(reverse(url)), countXorPattern));
+				return enc(count.ToString(), xor(genIvBytes(reverse(url)), countXorPattern));
 			}
 			else
 			{
-				return readNum.ToString();
+				return count.ToString();
 			}
 		}
 
