@@ -199,25 +199,19 @@ namespace JaneStyleSync2ch.Helpers
 					// machiBBSは別処理
 					if (thread.IsMachi)
 					{
-						if (MainWindowVm.Current.FetchMachi)
+						Console.WriteLine("url  = " + url);
+						if (res.StatusCode == HttpStatusCode.OK)
 						{
-							Console.WriteLine("url  = " + url);
-							if (res.StatusCode == HttpStatusCode.OK)
-							{
-								saveMachiDat(thread, nf, mem);
-								mem.Close();
-							}
+							saveMachiDat(thread, nf, mem);
+							mem.Close();
 						}
 					}
 					else if (thread.IsLivedoor)
 					{
-						if (MainWindowVm.Current.FetchShitaraba)
+						if (res.StatusCode == HttpStatusCode.OK)
 						{
-							if (res.StatusCode == HttpStatusCode.OK)
-							{
-								saveShitarabaDat(thread, nf, mem);
-								mem.Close();
-							}
+							saveShitarabaDat(thread, nf, mem);
+							mem.Close();
 						}
 					}
 					else
